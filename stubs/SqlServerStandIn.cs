@@ -24,7 +24,7 @@ namespace Callabex.SqlServerDependency.Stubs
         public static void Main(string[] args)
         {
             Start(int.Parse(args[0]));
-            Console.WriteLine("SQL Server stand-in on 127.0.0.1:{0}; type INSERT, UPDATE or DELETE lines.", args[0]);
+            Console.WriteLine("SQL Server stand-in on port {0}: type INSERT, UPDATE or DELETE lines.", args[0]);
             String Line;
             while ((Line = Console.ReadLine()) != null) Changes(Line);
             Thread.Sleep(Timeout.Infinite);
@@ -101,26 +101,20 @@ namespace Callabex.SqlServerDependency.Stubs
             lock (Waiting)
             {
                 if (Select.Contains("*")) Post(Service, Message, "subscribe", "statement", "invalid");
-                else Subscriptions.Add(new[] { Message, Service, Table(Regex.Match(Select, @"FROM\s+([\w\[\].]+)", RegexOptions.IgnoreCase).Groups[1].Value) });
+                else Subscriptions.Add(new[] { Message, Service, Regex.Match(Select, @"FROM\s+(\[?\w+\]?\.)*\[?(\w+)", RegexOptions.IgnoreCase).Groups[2].Value.ToLower() });
             }
         }
 
         private static void Changes(String Sql)
         {
-            foreach (Match M in Regex.Matches(Sql, @"(?:^|;)\s*(INSERT|UPDATE|DELETE)\s+(?:INTO\s+|FROM\s+)?([\w\[\].]+)", RegexOptions.IgnoreCase))
+            foreach (Match M in Regex.Matches(Sql, @"(?:^|;)\s*(INSERT|UPDATE|DELETE)\s+(INTO\s+|FROM\s+)?(\[?\w+\]?\.)*\[?(\w+)", RegexOptions.IgnoreCase))
                 lock (Waiting)
                     foreach (String[] Subscription in Subscriptions.ToArray())
-                        if (Subscription[2] == Table(M.Groups[2].Value))
+                        if (Subscription[2] == M.Groups[4].Value.ToLower())
                         {
                             Subscriptions.Remove(Subscription);
                             Post(Subscription[1], Subscription[0], "change", "data", M.Groups[1].Value.ToLower());
                         }
-        }
-
-        private static String Table(String Name)
-        {
-            String[] Parts = Name.Replace("[", "").Replace("]", "").ToLower().Split('.');
-            return Parts[Parts.Length - 1];
         }
 
         private static void Post(String Service, String Message, String Type, String Source, String Info)
